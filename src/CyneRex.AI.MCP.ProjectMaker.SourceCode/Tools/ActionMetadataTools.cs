@@ -1083,7 +1083,7 @@ public class ActionMetadataTools
         {
             try
             {
-                bindings = BindingsJsonParser.Parse(finderJson, syntheticName: string.Empty);
+                bindings = BindingsJsonParser.Parse(finderJson, discriminator: string.Empty);
             }
             catch (JsonException ex)
             {

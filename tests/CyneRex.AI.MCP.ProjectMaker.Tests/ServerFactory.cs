@@ -1,0 +1,35 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+
+namespace CyneRex.AI.MCP.ProjectMaker.Tests;
+
+/// <summary>The server as Program.cs builds it, in memory, with the given settings.</summary>
+public sealed class ServerFactory(params (string Key, string Value)[] settings) : WebApplicationFactory<Program>
+{
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        foreach (var (key, value) in settings)
+            builder.UseSetting(key, value);
+    }
+
+    /// <summary>An MCP client on the server's HTTP endpoint.</summary>
+    public Task<McpClient> ConnectAsync()
+        => McpClient.CreateAsync(new HttpClientTransport(
+            new HttpClientTransportOptions { Endpoint = new Uri("http://localhost/"), TransportMode = HttpTransportMode.StreamableHttp },
+            CreateClient(), ownsHttpClient: true));
+}
+
+public static class McpClientExtensions
+{
+    /// <summary>Calls a tool with the properties of <paramref name="args"/> and parses its McpToolResponse.</summary>
+    public static async Task<JsonElement> CallAsync(this McpClient client, string tool, object? args = null)
+    {
+        var arguments = args is null ? null
+            : JsonSerializer.SerializeToElement(args).EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value);
+        var result = await client.CallToolAsync(tool, arguments);
+        return JsonDocument.Parse(result.Content.OfType<TextContentBlock>().Single().Text).RootElement;
+    }
+}
