@@ -32,4 +32,12 @@ public static class McpClientExtensions
         var result = await client.CallToolAsync(tool, arguments);
         return JsonDocument.Parse(result.Content.OfType<TextContentBlock>().Single().Text).RootElement;
     }
+
+    /// <summary>Calls a tool that must succeed, and returns its body.</summary>
+    public static async Task<JsonElement> CallOkAsync(this McpClient client, string tool, object? args = null)
+    {
+        var reply = await client.CallAsync(tool, args);
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
+        return reply.TryGetProperty("body", out var body) ? body : default;
+    }
 }
