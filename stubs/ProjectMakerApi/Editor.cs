@@ -38,7 +38,7 @@ public sealed class Editor
 }
 
 /// <summary>A project; what is not marked JsonIgnore is what its file holds.</summary>
-public sealed class EditorProject
+public sealed partial class EditorProject
 {
     public string Id { get; set; } = NewId();
     public List<EditorGroup> Groups { get; set; } = new();

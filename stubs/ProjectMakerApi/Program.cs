@@ -45,6 +45,9 @@ public static class Program
         var api = app.MapGroup("/api/v1");
         InfoRoutes.Map(api);
         ProjectRoutes.Map(api);
+        ActionRoutes.Map(api);
+        LayoutRoutes.Map(api);
+        RunRoutes.Map(api);
         return app;
     }
 }

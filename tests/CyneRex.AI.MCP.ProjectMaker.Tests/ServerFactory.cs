@@ -40,4 +40,16 @@ public static class McpClientExtensions
         Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
         return reply.TryGetProperty("body", out var body) ? body : default;
     }
+
+    /// <summary>Adds a cube and returns its (actionId, groupId).</summary>
+    public static async Task<(string ActionId, string GroupId)> AddCubeAsync(this McpClient client, string type, string action, string? parameters = null, object? placement = null)
+    {
+        var args = JsonSerializer.SerializeToElement(placement ?? new { }).EnumerateObject()
+            .ToDictionary(p => p.Name, p => (object?)p.Value);
+        (args["type"], args["action"], args["parameters"]) = (type, action, parameters);
+        var body = await client.CallOkAsync("add_action", args);
+        return (body.GetProperty("actionId").GetString()!, body.GetProperty("groupId").GetString()!);
+    }
+
+    public static string Text(this JsonElement element, string property) => element.GetProperty(property).ToString();
 }
