@@ -48,6 +48,8 @@ public static class Program
         ActionRoutes.Map(api);
         LayoutRoutes.Map(api);
         RunRoutes.Map(api);
+        DataRoutes.Map(api);
+        FormRoutes.Map(api);
         return app;
     }
 }
