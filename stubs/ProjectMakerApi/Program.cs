@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CyneRex.PublicApi.Contracts.Common;
 using Microsoft.AspNetCore.Http.Json;
+using Microsoft.Extensions.Options;
 
 namespace ProjectMakerApi;
 
@@ -22,10 +23,10 @@ public static class Program
         var app = builder.Build();
 
         var apiKey = app.Configuration["ApiKey"];
+        var json = app.Services.GetRequiredService<IOptions<JsonOptions>>().Value.SerializerOptions;
         var gate = new SemaphoreSlim(1);
         app.Use(async (ctx, next) =>
         {
-            var json = ctx.RequestServices.GetRequiredService<Microsoft.Extensions.Options.IOptions<JsonOptions>>().Value.SerializerOptions;
             try
             {
                 if (!string.IsNullOrEmpty(apiKey) && ctx.Request.Headers.Authorization != $"Bearer {apiKey}")
