@@ -36,7 +36,7 @@ public static class ActionRoutes
             {
                 group = new EditorGroup();
                 if (input.X.HasValue) project.Place(group, input.X.Value, input.Y!.Value);
-                else project.PlaceFree(group, 200, 40);
+                else project.PlaceFree(group);
                 project.Groups.Add(group);
                 index = 0;
             }
@@ -99,7 +99,7 @@ public static class ActionRoutes
             if (target is null)
             {
                 target = new EditorGroup();
-                project.PlaceFree(target, 200, 40);
+                project.PlaceFree(target);
                 project.Groups.Add(target);
             }
             foreach (var group in project.Groups)

@@ -75,8 +75,8 @@ public sealed partial class EditorProject
         (group.X, group.Y) = (x, y);
     }
 
-    /// <summary>Places a group at the first free spot stepping down and to the right of (x, y).</summary>
-    public void PlaceFree(EditorGroup group, int x, int y)
+    /// <summary>Places a group at the first free spot stepping down and to the right of (x, y); by default from the right of Start.</summary>
+    public void PlaceFree(EditorGroup group, int x = 200, int y = 40)
     {
         for (var step = 1; step <= 200; step++, x += Step, y += Step)
             if (!InTheWay(Frame(group, x, y), group.Id).Any())
