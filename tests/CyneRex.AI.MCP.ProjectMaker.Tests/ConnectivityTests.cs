@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using CyneRex.AI.MCP.ProjectMaker.DTOs;
+using CyneRex.AI.MCP.ProjectMaker.Options;
+using CyneRex.AI.MCP.ProjectMaker.Services;
 using ModelContextProtocol.Client;
 
 namespace CyneRex.AI.MCP.ProjectMaker.Tests;
@@ -71,6 +75,20 @@ public class ConnectivityTests(EditorFixture fixture)
         Assert.False(reply.GetProperty("success").GetBoolean());
         Assert.Contains("Authorization", reply.GetProperty("error").GetString());
         Assert.Equal("unauthorized", reply.GetProperty("body").GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void AFailureWithoutPayloadSerializesWithoutABody()
+    {
+        Assert.Equal("{\"success\":false,\"error\":\"no payload\"}", JsonSerializer.Serialize(McpToolResponse.Fail("no payload", null)));
+    }
+
+    [Fact]
+    public async Task ACancelledCallStaysACancellation()
+    {
+        var editor = new NeuroBotIntegration(Microsoft.Extensions.Options.Options.Create(new NeuroBotOptions { BaseUrl = fixture.ApiUrl }));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => editor.Ping(new CancellationToken(true)));
     }
 
     private static int FreePort()

@@ -89,11 +89,12 @@ public class DataTests(EditorFixture fixture)
         var batch = await client.CallOkAsync("add_variables", new { variables = new object[] { new { name = "A" }, new { name = "A" }, new { name = "B" } } });
         var invalid = await client.CallAsync("add_lists", new { lists = "[{\"name\":" });
         await client.CallOkAsync("add_tables", new { tables = new[] { new { name = "T", defaultItems = new[] { new[] { "x", "y" } } } } });
+        await client.CallOkAsync("add_tables", new { tables = "[{\"Name\":\"U\",\"ColSeparator\":\"|\",\"DefaultItems\":[[\"x\",\"y\"]]}]" });
         var flattened = await client.CallOkAsync("get_tables");
 
         Assert.Equal([true, false, true], batch.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("success").GetBoolean()));
         Assert.Equal("'A' already exists.", batch.GetProperty("items")[1].Text("error"));
         Assert.StartsWith("Invalid JSON:", invalid.Text("error"));
-        Assert.Equal("x;y", flattened.GetProperty("tables")[0].Text("defaultItems"));
+        Assert.Equal(["x;y", "x|y"], flattened.GetProperty("tables").EnumerateArray().Select(t => t.Text("defaultItems")));
     }
 }

@@ -48,7 +48,7 @@ public class McpToolResponse
 
     public static McpToolResponse Fail(string error, object? data) =>
         new() { Success = false, Error = error,
-                Body = data is not null ? JsonSerializer.SerializeToElement(data, BodyOptions) : default };
+                Body = data is not null ? JsonSerializer.SerializeToElement(data, BodyOptions) : null };
 
     /// <summary>
     /// Inline ProjectMaker error: <c>error</c> = human-readable

@@ -88,6 +88,10 @@ public class NeuroBotIntegration : INeuroBotIntegration, ICapabilitiesClient
         {
             throw;
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception ex)
         {
             throw new InvalidOperationException($"Failed to communicate with ProjectMaker API: {ex.Message}", ex);

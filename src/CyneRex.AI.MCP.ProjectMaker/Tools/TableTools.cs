@@ -180,11 +180,11 @@ public class TableTools(INeuroBotIntegration neuroBotIntegration, ILogger<TableT
             {
                 string? flatItems = null;
                 if (element.ValueKind == JsonValueKind.Object &&
-                    element.TryGetProperty("defaultItems", out JsonElement defaultItemsEl))
+                    TryGetPropertyIgnoreCase(element, "defaultItems", out JsonElement defaultItemsEl))
                 {
                     if (defaultItemsEl.ValueKind == JsonValueKind.Array)
                     {
-                        string? colSeparator = element.TryGetProperty("colSeparator", out JsonElement colSep)
+                        string? colSeparator = TryGetPropertyIgnoreCase(element, "colSeparator", out JsonElement colSep)
                             && colSep.ValueKind == JsonValueKind.String
                                 ? colSep.GetString()
                                 : ";";
@@ -275,6 +275,24 @@ public class TableTools(INeuroBotIntegration neuroBotIntegration, ILogger<TableT
             writer.WriteEndObject();
         }
         return Encoding.UTF8.GetString(ms.ToArray());
+    }
+
+    /// <summary>
+    /// <see cref="JsonElement.TryGetProperty(string, out JsonElement)"/> without regard to case,
+    /// as <see cref="TableJsonOptions"/> reads the rest of the DTO.
+    /// </summary>
+    private static bool TryGetPropertyIgnoreCase(JsonElement obj, string name, out JsonElement value)
+    {
+        foreach (JsonProperty prop in obj.EnumerateObject())
+        {
+            if (string.Equals(prop.Name, name, StringComparison.OrdinalIgnoreCase))
+            {
+                value = prop.Value;
+                return true;
+            }
+        }
+        value = default;
+        return false;
     }
 
     private static bool TryParseNames(string raw, out List<string>? names, out string? error)

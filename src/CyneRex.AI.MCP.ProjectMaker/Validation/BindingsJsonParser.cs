@@ -63,6 +63,8 @@ internal static class BindingsJsonParser
                                      cell.Value.ValueKind == JsonValueKind.True ||
                                      cell.Value.ValueKind == JsonValueKind.False)
                                 dict[cell.Name] = cell.Value.ToString();
+                            else if (cell.Value.ValueKind == JsonValueKind.Null)
+                                dict[cell.Name] = string.Empty;
                         }
                         rows.Add(dict);
                     }
