@@ -59,21 +59,21 @@ builder.Services
     .WithTools<VariableTools>()
     .WithTools<CapabilitiesTools>();
 
-var legacyOverrides = LegacyConfigSection.ResolveOverrides(builder.Configuration.AsEnumerable(), "NeuroBot", "ProjectMaker");
+var legacyOverrides = LegacyConfigSection.ResolveOverrides(builder.Configuration.AsEnumerable(), NeuroBotOptions.LegacySectionName, NeuroBotOptions.SectionName);
 if (legacyOverrides.Count > 0)
     builder.Configuration.AddInMemoryCollection(legacyOverrides);
 
-if (LegacyConfigSection.HasValues(builder.Configuration.AsEnumerable(), "NeuroBot"))
+if (LegacyConfigSection.HasValues(builder.Configuration.AsEnumerable(), NeuroBotOptions.LegacySectionName))
 {
     using var loggerFactory = LoggerFactory.Create(b => b.AddConsole());
     loggerFactory.CreateLogger("Program").LogWarning(
         "Configuration section '{LegacySection}' is deprecated and will be removed in a future release; rename it to '{Section}'.",
-        "NeuroBot", "ProjectMaker");
+        NeuroBotOptions.LegacySectionName, NeuroBotOptions.SectionName);
 }
 
-builder.Services.Configure<NeuroBotOptions>(options => builder.Configuration.GetSection("ProjectMaker").Bind(options));
+builder.Services.Configure<NeuroBotOptions>(options => builder.Configuration.GetSection(NeuroBotOptions.SectionName).Bind(options));
 builder.Services.Configure<ProjectToolsOptions>(options =>
-    builder.Configuration.GetSection("ProjectTools").Bind(options));
+    builder.Configuration.GetSection(ProjectToolsOptions.SectionName).Bind(options));
 
 // When the host spawns this process it passes the inherited (base) key on stdin
 // rather than argv or its environment, which are readable by other processes:
