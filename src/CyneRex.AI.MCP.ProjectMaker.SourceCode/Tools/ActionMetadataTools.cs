@@ -387,7 +387,7 @@ public class ActionMetadataTools
     )
         => Invoke(nameof(SetCursor), () =>
         {
-            var result = _neuroBotIntegration.SetCursor(new SetCursorInput
+            _ = _neuroBotIntegration.SetCursor(new SetCursorInput
             {
                 ActionId = actionId,
                 GroupId = groupId
@@ -971,7 +971,7 @@ public class ActionMetadataTools
     public McpToolResponse Ping()
         => Invoke(nameof(Ping), () =>
         {
-            var result = _neuroBotIntegration.Ping().Result;
+            _ = _neuroBotIntegration.Ping().Result;
             return McpToolResponse.Ok();
         });
 
@@ -1010,7 +1010,7 @@ public class ActionMetadataTools
                 return McpToolResponse.Fail($"Invalid value for isRecording: '{isRecording}'. Expected 'true' or 'false'.");
             }
 
-            var result = _neuroBotIntegration.SetRecording(new SetRecordingInput { IsRecording = parsedBool }).Result;
+            _ = _neuroBotIntegration.SetRecording(new SetRecordingInput { IsRecording = parsedBool }).Result;
             return McpToolResponse.Ok();
         },
         parameters: "isRecording=" + isRecording);

@@ -34,7 +34,7 @@ public class ProjectTools
     {
         return Invoke(nameof(StopProject), () =>
         {
-            var result = _neuroBotIntegration.StopProject(new StopProjectInput()).Result;
+            _ = _neuroBotIntegration.StopProject(new StopProjectInput()).Result;
             return McpToolResponse.Ok(null);
         });
     }

@@ -136,7 +136,7 @@ public class TableTools(INeuroBotIntegration neuroBotIntegration, ILogger<TableT
                 return McpToolResponse.Fail("Invalid values JSON: " + jsonEx.Message);
             }
 
-            AddTableRowResult result = _neuroBotIntegration.AddTableRow(new AddTableRowInput { Name = name, Values = cellValues }).Result;
+            _ = _neuroBotIntegration.AddTableRow(new AddTableRowInput { Name = name, Values = cellValues }).Result;
             return McpToolResponse.Ok(null);
         }, $"name={name}");
     }

@@ -98,7 +98,7 @@ public class VariableTools(INeuroBotIntegration neuroBotIntegration, ILogger<Var
         [Description("The runtime value to set")] string value) =>
         Invoke(nameof(SetVariableValue), () =>
         {
-            SetVariableValueResult result = _neuroBotIntegration.SetVariableValue(new SetVariableValueInput { Name = name, Value = value }).Result;
+            _ = _neuroBotIntegration.SetVariableValue(new SetVariableValueInput { Name = name, Value = value }).Result;
             return McpToolResponse.Ok(null);
         }, $"name={name}");
 

@@ -139,7 +139,7 @@ public class ListTools
             {
                 return McpToolResponse.Fail("Invalid items JSON: " + ex.Message);
             }
-            var result = _neuroBotIntegration.AddListItems(new AddListItemsInput
+            _ = _neuroBotIntegration.AddListItems(new AddListItemsInput
             {
                 Name = name,
                 Items = itemsArray
