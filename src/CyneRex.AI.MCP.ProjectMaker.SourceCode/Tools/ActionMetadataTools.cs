@@ -953,17 +953,7 @@ public class ActionMetadataTools
 
             return McpToolResponse.Ok(new { items = result.Items });
         },
-        parameters: $"count={parsed_count(linksJson)}");
-
-        static int parsed_count(string raw)
-        {
-            try
-            {
-                using var doc = JsonDocument.Parse(raw);
-                return doc.RootElement.ValueKind == JsonValueKind.Array ? doc.RootElement.GetArrayLength() : 0;
-            }
-            catch { return 0; }
-        }
+        parameters: $"count={CountOrZero(linksJson)}");
     }
 
     [McpServerTool]
@@ -1105,7 +1095,7 @@ public class ActionMetadataTools
             if (string.IsNullOrEmpty(bindings.Discriminator) &&
                 !string.IsNullOrEmpty(category?.BindingDiscriminator))
             {
-                var message = $"Finder requires a discriminator.";
+                var message = "Finder requires a discriminator.";
                 return (
                     McpToolResponse.Fail(
                         message,
@@ -1118,7 +1108,7 @@ public class ActionMetadataTools
                                     paramName = category!.BindingDiscriminator,
                                     code = "BINDING_DISCRIMINATOR_REQUIRED",
                                     message = $"`finder` was provided but '{category.BindingDiscriminator}' is missing. " +
-                                              $"Add it as a top-level key inside the finder JSON. " +
+                                              "Add it as a top-level key inside the finder JSON. " +
                                               $"Allowed values: {string.Join(", ", category.Bindings!.Select(b => b.DiscriminatorValue))}.",
                                     expected = category.Bindings!.Select(b => b.DiscriminatorValue).ToArray(),
                                     got = (string?)null
