@@ -9,7 +9,7 @@ namespace CyneRex.AI.MCP.ProjectMaker.Projection;
 
 /// <summary>
 /// Рендерер <see cref="GetProjectStructureResult"/> в Graphviz DOT. Результат
-/// вставляется в GitHub-флаворный \`\`\`dot блок, который Glama автоматически
+/// вставляется в GitHub-флаворный ```dot блок, который Glama автоматически
 /// рендерит как картинку.
 /// </summary>
 internal static class GraphDot

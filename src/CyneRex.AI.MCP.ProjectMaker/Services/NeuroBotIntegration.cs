@@ -12,8 +12,8 @@ using CyneRex.AI.MCP.ProjectMaker.Options;
 namespace CyneRex.AI.MCP.ProjectMaker.Services;
 
 /// <summary>
-/// Implementacja klienta ProjectMaker REST API (HTTP czyta/zapisuje .zp na serwerze) + własny
-/// endpoint modułu (/capabilities).
+/// Реализация клиента ProjectMaker REST API (HTTP читает/пишет .zp на сервере) + собственный
+/// endpoint модуля (/capabilities).
 /// </summary>
 public class NeuroBotIntegration : INeuroBotIntegration, ICapabilitiesClient
 {
